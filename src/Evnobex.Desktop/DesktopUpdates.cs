@@ -158,7 +158,7 @@ internal sealed class DesktopUpdates : IDisposable
 				action.Text="بستن برنامه و نصب";
 				return;
 			}
-			await using var hold=File.Open(package,FileMode.Open,FileAccess.Read,
+			using var hold=File.Open(package,FileMode.Open,FileAccess.Read,
 				FileShare.Read);
 			await UpdateProtocol.VerifyFile(package,release,closed.Token);
 			var start=new ProcessStartInfo

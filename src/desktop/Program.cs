@@ -100,7 +100,7 @@ sealed class DesktopWindow : Form {
                     var message = System.Text.Json.Nodes.JsonNode.Parse(e.WebMessageAsJson);
                     if (message?["evnobexUpdate"]?.GetValue<bool>() == true) { await updates!.Command(message?["command"]?.GetValue<string>() ?? ""); return; }
                     messageId = message?["id"]?.GetValue<string>();
-                    if (!Guid.TryParse(messageId, out _)) return;
+                    if (!Guid.TryParse(messageId, out Guid _)) return;
                     var result = await accounts!.Handle(message?["method"]?.GetValue<string>() ?? "", message?["payload"]);
                     if (!IsDisposed) core.PostWebMessageAsJson(new System.Text.Json.Nodes.JsonObject { ["id"] = messageId, ["result"] = result }.ToJsonString());
                 } catch (Exception error) {
@@ -145,7 +145,7 @@ sealed class SingleInstance : IDisposable {
     [DllImport("user32.dll")] static extern bool AllowSetForegroundWindow(int processId);
     public bool IsPrimary { get; }
     public SingleInstance(string instanceName = "Evnobex.Desktop") {
-        name = instanceName + "." + System.Security.Principal.WindowsIdentity.GetCurrent().User!.Value
+        name = instanceName + "." + (Environment.OSVersion.Platform == PlatformID.Win32NT ? System.Security.Principal.WindowsIdentity.GetCurrent().User!.Value : Environment.UserName)
              + "." + System.Diagnostics.Process.GetCurrentProcess().SessionId;
         mutex = new Mutex(true, @"Local\" + name, out bool first);
         IsPrimary = first;
@@ -169,7 +169,7 @@ sealed class SingleInstance : IDisposable {
         window.Shown += async (_, _) => {
             while (!stopped.IsCancellationRequested) {
                 try {
-                    await using var server = new System.IO.Pipes.NamedPipeServerStream(name,
+                    using var server = new System.IO.Pipes.NamedPipeServerStream(name,
                         System.IO.Pipes.PipeDirection.InOut, 1, System.IO.Pipes.PipeTransmissionMode.Byte,
                         System.IO.Pipes.PipeOptions.CurrentUserOnly | System.IO.Pipes.PipeOptions.Asynchronous);
                     await server.WaitForConnectionAsync(stopped.Token);
