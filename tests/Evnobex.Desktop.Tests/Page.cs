@@ -15,25 +15,22 @@ sealed class Page : IDisposable
     {
         Console.SetIn(new Reader(toProgram));
         Console.SetOut(new Writer(fromProgram));
-        using var shown = new ManualResetEventSlim();
-        var thread = new Thread(() =>
-        {
-            Window = new DesktopWindow();
-            Window.Shown += (_, _) => shown.Set();
-            Application.Run(Window);
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(shown.Wait(30_000));
+        Window = Screen.On(() => { var window = new DesktopWindow(); window.Show(); return window; });
     }
 
     public void Send(string line) => toProgram.Add(line);
-    public JsonNode? Next(TimeSpan wait) => fromProgram.TryTake(out var line, wait) ? JsonNode.Parse(line) : null;
-    public T On<T>(Func<T> read) => (T)Window.Invoke(read);
+    // The next reply that carries an id, skipping the update state; null when none comes in time.
+    public JsonNode? Reply()
+    {
+        JsonNode? reply;
+        do reply = fromProgram.TryTake(out var line, TimeSpan.FromSeconds(20)) ? JsonNode.Parse(line) : null; while (reply is not null && reply["id"] is null);
+        return reply;
+    }
+    public JsonNode? Call(string method) { Send("{\"id\":\"" + Guid.NewGuid() + "\",\"method\":\"" + method + "\",\"payload\":{}}"); return Reply(); }
 
     public void Dispose()
     {
-        Window.Invoke(new Action(Window.ExitCompletely));
+        Screen.On(() => { Window.ExitCompletely(); return 0; });
         Console.SetIn(input);
         Console.SetOut(output);
     }
