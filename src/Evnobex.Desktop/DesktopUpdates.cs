@@ -58,6 +58,8 @@ internal sealed class DesktopUpdates : IDisposable
 		using var reader = new StreamReader(stream);
 		publicKey = reader.ReadToEnd();
 		message.Text = "";
+		bar.Controls.AddRange(new Control[] { message, action, later });
+		owner.Controls.Add(bar);
 		action.Click += async (_, _) => await DownloadOrInstall();
 		later.Click += (_, _) =>
 		{
@@ -206,6 +208,7 @@ internal sealed class DesktopUpdates : IDisposable
 	private void ShowInfo(string text)
 	{
 		message.Text=text;
+		bar.Visible=true;
 		Publish();
 	}
 	public void Dispose()

@@ -1,6 +1,7 @@
 // Stand-in for the Evnobex portal: my.portal.example (account, runtime and device APIs, the pairing page) and
 // updates.vendor.example, over HTTPS on 127.0.0.1:443. Everything lives in memory; every answer is JSON.
-// Arguments: the TLS certificate and key (PEM), made by stubs/start.
+// Arguments: the TLS certificate and key (PEM), made by stubs/start. The update feed offers the version written in the
+// file release-version beside them (read at each request; 1.0.1 without it), signed with update-key.pem.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -137,6 +138,27 @@ app.MapPost("/api/device", async (HttpRequest request) =>
             default: return Error(400, "unknown action");
         }
 });
+
+// The update feed and its package (a stand-in .msi whose bytes follow from its version).
+string Release() => File.Exists(Path.Combine(Path.GetDirectoryName(args[0])!, "release-version")) ? File.ReadAllText(Path.Combine(Path.GetDirectoryName(args[0])!, "release-version")).Trim() : "1.0.1";
+static byte[] Package(string version) => SHA256.HashData(Encoding.UTF8.GetBytes(version)).SelectMany(b => Enumerable.Repeat(b, 4096)).ToArray();
+using var updateKey = RSA.Create();
+updateKey.ImportFromPem(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "update-key.pem")));
+app.MapGet("/updates/windows/stable.json", () =>
+{
+    string version = Release();
+    var package = Package(version);
+    var payload = Encoding.UTF8.GetBytes(new JsonObject
+    {
+        ["Schema"] = 1, ["Channel"] = "stable", ["Version"] = version, ["ContractVersion"] = 1, ["MinWindowsBuild"] = 19041,
+        ["Url"] = $"https://updates.vendor.example/updates/windows/Evnobex-{version}-win-x64.msi", ["Size"] = package.Length,
+        ["Sha256"] = Convert.ToHexStringLower(SHA256.HashData(package)), ["Notes"] = $"Evnobex {version}"
+    }.ToJsonString());
+    var signature = updateKey.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
+    return Ok(new JsonObject { ["Payload"] = Convert.ToBase64String(payload), ["Signature"] = Convert.ToBase64String(signature) });
+});
+app.MapGet("/updates/windows/Evnobex-{version}-win-x64.msi", (string version) =>
+    version == Release() ? Results.Bytes(Package(version), "application/x-msi") : Error(404, "no such package"));
 
 app.MapFallback(() => Error(404, "not found"));
 app.Run();

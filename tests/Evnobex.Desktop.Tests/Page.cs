@@ -19,13 +19,14 @@ sealed class Page : IDisposable
     }
 
     public void Send(string line) => toProgram.Add(line);
-    // The next reply that carries an id, skipping the update state; null when none comes in time.
-    public JsonNode? Reply()
+    // The next line posted to the page that is wanted, skipping the others; null when none comes in time.
+    public JsonNode? Next(Func<JsonNode, bool> wanted)
     {
-        JsonNode? reply;
-        do reply = fromProgram.TryTake(out var line, TimeSpan.FromSeconds(20)) ? JsonNode.Parse(line) : null; while (reply is not null && reply["id"] is null);
-        return reply;
+        JsonNode? line;
+        do line = fromProgram.TryTake(out var text, TimeSpan.FromSeconds(30)) ? JsonNode.Parse(text) : null; while (line is not null && !wanted(line));
+        return line;
     }
+    public JsonNode? Reply() => Next(line => line["id"] is not null);
     public JsonNode? Call(string method) { Send("{\"id\":\"" + Guid.NewGuid() + "\",\"method\":\"" + method + "\",\"payload\":{}}"); return Reply(); }
 
     public void Dispose()
