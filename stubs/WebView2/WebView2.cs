@@ -146,7 +146,7 @@ namespace Microsoft.Web.WebView2.WinForms
     {
         readonly Label page = new() { Dock = DockStyle.Fill, Font = new System.Drawing.Font(System.Drawing.FontFamily.GenericMonospace, 10) };
         public WebView2() => Controls.Add(page);
-        public CoreWebView2? CoreWebView2 { get; private set; }
+        public CoreWebView2 CoreWebView2 { get; private set; } = null!;
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
         {
