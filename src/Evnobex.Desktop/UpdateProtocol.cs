@@ -19,10 +19,10 @@ internal static class UpdateProtocol
         if (json.Length > 64 * 1024) throw new InvalidDataException("Update manifest too large");
         var wrapper = JsonSerializer.Deserialize<SignedRelease>(json) ?? throw new InvalidDataException();
         var payload = Convert.FromBase64String(wrapper.Payload);
-        var key = Org.BouncyCastle.Security.SignerUtilities.GetSigner("SHA256withRSAandMGF1");
-        key.Init(false, (Org.BouncyCastle.Crypto.AsymmetricKeyParameter)new Org.BouncyCastle.OpenSsl.PemReader(new StringReader(publicKey)).ReadObject());
-        key.BlockUpdate(payload, 0, payload.Length);
-        if (!key.VerifySignature(Convert.FromBase64String(wrapper.Signature)))
+        var verifier = Org.BouncyCastle.Security.SignerUtilities.GetSigner("SHA256withRSAandMGF1");
+        verifier.Init(false, (Org.BouncyCastle.Crypto.AsymmetricKeyParameter)new Org.BouncyCastle.OpenSsl.PemReader(new StringReader(publicKey)).ReadObject());
+        verifier.BlockUpdate(payload, 0, payload.Length);
+        if (!verifier.VerifySignature(Convert.FromBase64String(wrapper.Signature)))
             throw new CryptographicException("Update signature is invalid");
         var release = JsonSerializer.Deserialize<UpdateRelease>(payload) ?? throw new InvalidDataException();
         if (release.Schema != 1 || release.Channel != "stable" || release.ContractVersion != 1 ||
