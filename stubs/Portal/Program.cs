@@ -140,7 +140,8 @@ app.MapPost("/api/device", async (HttpRequest request) =>
 });
 
 // The update feed and its package (a stand-in .msi whose bytes follow from its version).
-string Release() => File.Exists(Path.Combine(Path.GetDirectoryName(args[0])!, "release-version")) ? File.ReadAllText(Path.Combine(Path.GetDirectoryName(args[0])!, "release-version")).Trim() : "1.0.1";
+string releaseSetting = Path.Combine(Path.GetDirectoryName(args[0])!, "release-version");
+string Release() => File.Exists(releaseSetting) ? File.ReadAllText(releaseSetting).Trim() : "1.0.1";
 static byte[] Package(string version) => SHA256.HashData(Encoding.UTF8.GetBytes(version)).SelectMany(b => Enumerable.Repeat(b, 4096)).ToArray();
 using var updateKey = RSA.Create();
 updateKey.ImportFromPem(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "update-key.pem")));

@@ -9,7 +9,7 @@ sealed class Page : IDisposable
     readonly BlockingCollection<string> toProgram = new(), fromProgram = new();
     readonly TextReader input = Console.In;
     readonly TextWriter output = Console.Out;
-    public DesktopWindow Window { get; private set; } = null!;
+    public DesktopWindow Window { get; }
 
     public Page()
     {
