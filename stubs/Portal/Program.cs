@@ -19,23 +19,24 @@ var tokens = new ConcurrentDictionary<string, (string User, bool Revoked)>();
 var pairings = new ConcurrentDictionary<string, (string Challenge, string User)>();
 var devices = new ConcurrentDictionary<string, JsonObject>();         // id → {id, name, revoked, owner, credentialHash}
 var enrolled = new ConcurrentDictionary<string, JsonNode?>();         // requestId → the answer given
-var projects = new ConcurrentDictionary<string, JsonObject>();        // id → {id, name, revision, revoked, requested, deviceId, confirmed?}
+var projects = new ConcurrentDictionary<string, JsonObject>();        // id → {deviceId, project: {id, name, revision, revoked, requested}, confirmed?}
 object gate = new();
 
 static IResult Error(int status, string message) => Results.Json(new JsonObject { ["error"] = message }, statusCode: status);
 static IResult Ok(JsonNode? result) => Results.Json(result);
 static string Hex(string text) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 static string Bearer(HttpRequest request) => request.Headers.Authorization.ToString() is var value && value.StartsWith("Bearer ") ? value[7..] : "";
-JsonObject? User(HttpRequest request) =>
-    tokens.TryGetValue(Bearer(request), out var token) && !token.Revoked ? users.Values.FirstOrDefault(u => (string)u["id"]! == token.User) : null;
+static bool IsChallenge(string? value) => value is not null && System.Text.RegularExpressions.Regex.IsMatch(value, "^[0-9a-f]{64}$");
+JsonObject? UserById(string id) => users.Values.FirstOrDefault(u => (string)u["id"]! == id);
+JsonObject? User(HttpRequest request) => tokens.TryGetValue(Bearer(request), out var token) && !token.Revoked ? UserById(token.User) : null;
 static async Task<JsonObject> Body(HttpRequest request) => (await JsonNode.ParseAsync(request.Body))?.AsObject() ?? new JsonObject();
 
 // The signed-in browser approving a pairing; ?user= names the browser's user (a new user the first time).
 app.MapGet("/", (string? pair, string? challenge, string? user) =>
 {
-    if (pair is null || challenge is null || !System.Text.RegularExpressions.Regex.IsMatch(challenge, "^[0-9a-f]{64}$")) return Error(400, "pairing is missing");
+    if (pair is null || !IsChallenge(challenge)) return Error(400, "pairing is missing");
     var owner = users.GetOrAdd(user ?? "Evnobex user", name => new JsonObject { ["id"] = Guid.NewGuid().ToString(), ["name"] = name });
-    pairings[pair] = (challenge, (string)owner["id"]!);
+    pairings[pair] = (challenge!, (string)owner["id"]!);
     return Results.Content($"<!doctype html><p>{WebUtility.HtmlEncode((string)owner["name"]!)} approved this computer.</p>", "text/html");
 });
 
@@ -51,7 +52,7 @@ app.MapPost("/api/account", async (HttpRequest request) =>
         pairings.TryRemove(id, out _);
         string token = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
         tokens[token] = (pairing.User, false);
-        return Ok(new JsonObject { ["token"] = token, ["user"] = users.Values.First(u => (string)u["id"]! == pairing.User).DeepClone() });
+        return Ok(new JsonObject { ["token"] = token, ["user"] = UserById(pairing.User)!.DeepClone() });
     }
     var user = User(request);
     if (user is null) return Error(401, "sign in again");
@@ -65,7 +66,7 @@ app.MapPost("/api/account", async (HttpRequest request) =>
             return Ok(new JsonObject());
         case "pair-confirm":
             string pair = body["id"]?.GetValue<string>() ?? "", challenge = body["challenge"]?.GetValue<string>() ?? "";
-            if (!System.Text.RegularExpressions.Regex.IsMatch(challenge, "^[0-9a-f]{64}$")) return Error(400, "pairing is missing");
+            if (!IsChallenge(challenge)) return Error(400, "pairing is missing");
             pairings[pair] = (challenge, userId);
             return Ok(new JsonObject { ["approved"] = true });
         default: return Error(400, "unknown action");

@@ -11,7 +11,7 @@ public class DeviceTests
     static Task<JsonNode?> Runtime(AccountBridge bridge, string path, JsonObject body) =>
         bridge.Handle("request", new JsonObject { ["route"] = "runtime", ["body"] = new JsonObject { ["path"] = path, ["contractVersion"] = 1, ["body"] = body } });
     static JsonObject Requested(bool write) => new() { ["read_files"] = true, ["write_files"] = write, ["command"] = false, ["network"] = false, ["control"] = "none" };
-    static string Folder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "evnobex-tests", Guid.NewGuid().ToString("N"), "project")).FullName;
+    static string Folder() => Directory.CreateDirectory(Path.Combine(Portal.NewProfile(), "project")).FullName;
     static async Task<string> Error(Func<Task<JsonNode?>> call) => (await Assert.ThrowsAsync<InvalidOperationException>(call)).Message;
 
     [Fact]
