@@ -7,9 +7,6 @@ using System.Text;
 
 namespace Evnobex.Desktop;
 
-record UiInfo<T1,T2,T3,T4,T5,T6,T7,T8,T9,T10,T11>(T1 V1,T2 V2,T3 V3,T4 V4,T5 V5,T6 V6,
-	T7 V7,T8 V8,T9 V9,T10 V10,T11 V11);
-
 internal sealed class DesktopUpdates : IDisposable
 {
 	private readonly Form owner;
@@ -38,10 +35,10 @@ internal sealed class DesktopUpdates : IDisposable
 		.GetCustomAttribute<AssemblyInformationalVersionAttribute>()!
 		.InformationalVersion.Split("+build.")[1].Split('+')[0];
 	public event Action<object>? Changed;
-	public void Publish()=>Changed?.Invoke(new UiInfo<bool,string,string,string?,
-		int?,bool,string,string,bool,bool,string?>(true,ProductVersion,BuildNumber,release?.DisplayVersion,
-		release?.BuildNumber,release!=null,message.Text,action.Text,
-		busy,package!=null,release?.Notes));
+	public void Publish()=>Changed?.Invoke(new { evnobexUpdate=true, version=ProductVersion,
+		build=BuildNumber, availableVersion=release?.DisplayVersion, availableBuild=release?.BuildNumber,
+		available=release!=null, message=message.Text, action=action.Text,
+		busy, downloaded=package!=null, notes=release?.Notes });
 	public async Task Command(string command)
 	{
 		if(command=="check")await Check(true);

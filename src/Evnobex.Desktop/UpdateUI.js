@@ -13,13 +13,13 @@
   bar.append(text, " ", action, " ", check);
   chrome.webview.addEventListener("message", event => {
     const s = event.data;
-    if (!s || s.V1 !== true) return;
-    text.textContent = [s.V7, "نسخهٔ " + s.V2 + " (" + s.V3 + ")",
-      s.V6 ? "نسخهٔ تازه: " + s.V4 + (s.V5 ? " (" + s.V5 + ")" : "") : "", s.V11 || ""].filter(Boolean).join(" · ");
-    action.textContent = s.V8;
-    action.hidden = !s.V6;
-    action.disabled = check.disabled = s.V9;
-    action.onclick = () => send(s.V10 ? "install" : "download");
+    if (!s || s.evnobexUpdate !== true) return;
+    text.textContent = [s.message, "نسخهٔ " + s.version + " (" + s.build + ")",
+      s.available ? "نسخهٔ تازه: " + s.availableVersion + (s.availableBuild ? " (" + s.availableBuild + ")" : "") : "", s.notes || ""].filter(Boolean).join(" · ");
+    action.textContent = s.action;
+    action.hidden = !s.available;
+    action.disabled = check.disabled = s.busy;
+    action.onclick = () => send(s.downloaded ? "install" : "download");
     if (!bar.isConnected) (document.body || document.documentElement).append(bar);
   });
 })();

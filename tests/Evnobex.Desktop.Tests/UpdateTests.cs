@@ -31,14 +31,14 @@ public class UpdateTests
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Portal.NewProfile());
         using var page = new Page();
         var bar = page.Window.Controls.OfType<FlowLayoutPanel>().Single();
-        Assert.NotNull(page.Next(state => state["V1"] is not null)); // the check on show is done
+        Assert.NotNull(page.Next(state => state["evnobexUpdate"] is not null)); // the check on show is done
         try
         {
             foreach (var (version, message) in new[] { ("1.0.1", "این نسخه با ویندوز فعلی سازگار نیست."), ("1.0.0", "به‌روزی ✨"), ("1.0", "الان نشد بررسی کنم؛ کمی بعد دوباره امتحان کن.") })
             {
                 File.WriteAllText(ReleaseSetting, version);
                 page.Send("{\"evnobexUpdate\":true,\"command\":\"check\"}");
-                Assert.NotNull(page.Next(state => state["V7"]?.GetValue<string>() == message && state["V9"]!.GetValue<bool>() == false));
+                Assert.NotNull(page.Next(state => state["message"]?.GetValue<string>() == message && state["busy"]!.GetValue<bool>() == false));
                 Assert.Equal(message, Screen.On(() => bar.Visible ? bar.Controls[0].Text : ""));
             }
         }
