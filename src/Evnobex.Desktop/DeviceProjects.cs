@@ -68,12 +68,12 @@ sealed class DeviceProjects : IDisposable
                 }
                 return draft is null ? new JsonObject() : new JsonObject { ["name"] = Path.GetFileName(draft["root"]!.ToString().TrimEnd(Path.DirectorySeparatorChar)), ["write"] = draft["write"]!.DeepClone(), ["prepared"] = true };
             }
-            var file2 = Path.Combine(folder, userId.ToString("N") + ".bin");
+            var stateFile = Path.Combine(folder, userId.ToString("N") + ".bin");
             JsonObject state;
-            if (File.Exists(file2)) state = JsonNode.Parse(ProtectedData.Unprotect(File.ReadAllBytes(file2), null, DataProtectionScope.CurrentUser))!.AsObject();
+            if (File.Exists(stateFile)) state = JsonNode.Parse(ProtectedData.Unprotect(File.ReadAllBytes(stateFile), null, DataProtectionScope.CurrentUser))!.AsObject();
             else if (method != "device/register") throw new InvalidOperationException("اول این دستگاه رو به حسابت وصل کن.");
-            else { state = new JsonObject { ["id"] = Guid.NewGuid().ToString(), ["requestId"] = Guid.NewGuid().ToString(), ["credential"] = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_'), ["projects"] = new JsonObject() }; Save(file2, state); }
-            state["ownerId"] = userId.ToString(); Save(file2, state);
+            else { state = new JsonObject { ["id"] = Guid.NewGuid().ToString(), ["requestId"] = Guid.NewGuid().ToString(), ["credential"] = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_'), ["projects"] = new JsonObject() }; Save(stateFile, state); }
+            state["ownerId"] = userId.ToString(); Save(stateFile, state);
             if (method == "device/register")
             {
                 var listed = await runtime(new JsonObject { ["path"] = "projects/state", ["contractVersion"] = 1 });
@@ -82,7 +82,7 @@ sealed class DeviceProjects : IDisposable
                 {
                     host.Stop();
                     state = new JsonObject { ["id"] = Guid.NewGuid().ToString(), ["requestId"] = Guid.NewGuid().ToString(), ["ownerId"] = userId.ToString(), ["credential"] = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_'), ["projects"] = new JsonObject() };
-                    Save(file2, state);
+                    Save(stateFile, state);
                 }
                 var result = await runtime(new JsonObject { ["path"] = "devices/enroll", ["contractVersion"] = 1, ["requestId"] = state["requestId"]!.DeepClone(), ["body"] = new JsonObject { ["deviceId"] = state["id"]!.DeepClone(), ["name"] = Environment.MachineName, ["credentialHash"] = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(state["credential"]!.GetValue<string>()))) } });
                 return result?["result"]?.DeepClone();
@@ -94,16 +94,16 @@ sealed class DeviceProjects : IDisposable
                 if (MessageBox.Show("درخواست‌های مدل این حساب به سرویس زیر روی همین دستگاه فرستاده بشن؟\n" + url + "\n" + config["modelId"], "مدل محلی · Evnobex", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return new JsonObject { ["cancelled"] = true };
                 if (state["models"] is not JsonArray models) state["models"] = models = new JsonArray();
                 if (!models.Any(m => JsonNode.DeepEquals(m, config))) models.Add(config.DeepClone());
-                Save(file2, state); return new JsonObject { ["approved"] = true, ["connected"] = false };
+                Save(stateFile, state); return new JsonObject { ["approved"] = true, ["connected"] = false };
             }
-            if (method == "device/start") return await host.Start(file2);
+            if (method == "device/start") return await host.Start(stateFile);
             if (method == "device/stop") { host.Stop(); return await Device(state, new JsonObject { ["action"] = "stop" }); }
             if (method == "device/status") return new JsonObject { ["deviceId"] = state["id"]!.DeepClone(), ["host"] = await host.Status() };
-            var listed1 = await Device(state, new JsonObject { ["action"] = "pending" });
-            if (method == "device/projects") return listed1;
+            var pendingProjects = await Device(state, new JsonObject { ["action"] = "pending" });
+            if (method == "device/projects") return pendingProjects;
             if (method != "device/confirm") throw new InvalidOperationException("فرمان دستگاه معتبر نیست.");
             var id = payload?["projectId"]?.GetValue<string>();
-            var project = listed1?["projects"]?.AsArray().FirstOrDefault(p => p?["id"]?.GetValue<string>() == id);
+            var project = pendingProjects?["projects"]?.AsArray().FirstOrDefault(p => p?["id"]?.GetValue<string>() == id);
             if (project is null || project["revoked"]!.GetValue<bool>()) throw new InvalidOperationException("پروژه در دسترس نیست.");
             string root;
             if (Guid.TryParse(payload?["chatProjectId"]?.ToString(), out var chatProjectId))
@@ -139,12 +139,12 @@ sealed class DeviceProjects : IDisposable
             buttons.Controls.Add(approve); buttons.Controls.Add(new Button { Text = "انصراف", DialogResult = DialogResult.Cancel });
             form.Controls.Add(summary); form.Controls.Add(buttons);
             if (form.ShowDialog() != DialogResult.OK) return new JsonObject { ["cancelled"] = true };
-            var appHash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { root = root.ToUpperInvariant(), applications = apps.Select(p => p.ToUpperInvariant()).Order().ToArray() }))));
-            state["projects"]![id!] = new JsonObject { ["root"] = root, ["rootHash"] = appHash, ["revision"] = project["revision"]!.DeepClone(), ["permissions"] = permissions.DeepClone(), ["applications"] = JsonSerializer.SerializeToNode(apps), ["confirmed"] = false };
-            Save(file2, state);
-            var confirmed = await Device(state, new JsonObject { ["action"] = "confirm", ["projectId"] = id, ["revision"] = project["revision"]!.DeepClone(), ["permissions"] = permissions.DeepClone(), ["rootHash"] = appHash });
+            var rootHash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { root = root.ToUpperInvariant(), applications = apps.Select(p => p.ToUpperInvariant()).Order().ToArray() }))));
+            state["projects"]![id!] = new JsonObject { ["root"] = root, ["rootHash"] = rootHash, ["revision"] = project["revision"]!.DeepClone(), ["permissions"] = permissions.DeepClone(), ["applications"] = JsonSerializer.SerializeToNode(apps), ["confirmed"] = false };
+            Save(stateFile, state);
+            var confirmed = await Device(state, new JsonObject { ["action"] = "confirm", ["projectId"] = id, ["revision"] = project["revision"]!.DeepClone(), ["permissions"] = permissions.DeepClone(), ["rootHash"] = rootHash });
             state["projects"]![id!]!["confirmed"] = true;
-            Save(file2, state); return confirmed;
+            Save(stateFile, state); return confirmed;
         }
         finally { pending = false; }
     }
