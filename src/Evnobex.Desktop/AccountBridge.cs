@@ -20,8 +20,7 @@ internal sealed class AccountBridge : IDisposable
 
 	public AccountBridge(string profile)
 	{
-		var handler = new HttpClientHandler { AllowAutoRedirect = false };
-		http = new HttpClient(handler)
+		http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false })
 		{
 			BaseAddress = new Uri("https://my.portal.example"),
 			Timeout = TimeSpan.FromSeconds(55)

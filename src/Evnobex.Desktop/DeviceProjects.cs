@@ -135,8 +135,7 @@ sealed class DeviceProjects : IDisposable
             var control = permissions["control"]!.GetValue<string>() switch { "applications" => "برنامه‌های انتخاب‌شده", "desktop" => "پنجره‌های دسکتاپ", _ => "غیرفعال" };
             var summary = new Label { Dock = DockStyle.Fill, Padding = new Padding(24), AutoSize = false, Text = project["name"] + "\n" + root + "\n\nخواندن: " + Access("read_files") + "\nنوشتن: " + Access("write_files") + "\nفرمان: " + Access("command") + "\nشبکه: " + Access("network") + "\nکنترل برنامه: " + control + "\n\nکنترل برنامه یا دسکتاپ به پوشهٔ پروژه محدود نیست. این تأیید به‌تنهایی اجرا را فعال نمی‌کند." };
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 60, Padding = new Padding(12) };
-            var approve = new Button { Text = "تأیید این دسترسی‌ها", AutoSize = true, DialogResult = DialogResult.OK };
-            buttons.Controls.Add(approve); buttons.Controls.Add(new Button { Text = "انصراف", DialogResult = DialogResult.Cancel });
+            buttons.Controls.Add(new Button { Text = "تأیید این دسترسی‌ها", AutoSize = true, DialogResult = DialogResult.OK }); buttons.Controls.Add(new Button { Text = "انصراف", DialogResult = DialogResult.Cancel });
             form.Controls.Add(summary); form.Controls.Add(buttons);
             if (form.ShowDialog() != DialogResult.OK) return new JsonObject { ["cancelled"] = true };
             var rootHash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { root = root.ToUpperInvariant(), applications = apps.Select(p => p.ToUpperInvariant()).Order().ToArray() }))));
